@@ -49,7 +49,7 @@ namespace ValraTix
             return sendPosthttp(method, param);
         }
 
-        private static readonly string API_URL = "https://push-service.example/ServiceAPIAuth/ValraTix.svc/";
+        public static string API_URL = "https://push-service.example/ServiceAPIAuth/ValraTix.svc/";
 
 
         /// <summary>
