@@ -25,6 +25,9 @@ namespace ValraTix
 
         private static readonly string USER_AGENT = "elvarex-dotnet-1.2.5";
 
+        // One client for every call, so its connections are pooled and reused.
+        private static readonly HttpClient mClient = new HttpClient();
+
 
 
 
@@ -65,10 +68,7 @@ namespace ValraTix
                 // directly to the base URL.
                 string baseUrl = API_URL + method;
 
-                // A new HttpClient is created for each call and never disposed.
-                HttpClient mClient = new HttpClient();
-
-                var request = new HttpRequestMessage(HttpMethod.Post, baseUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Post, baseUrl);
 
                 var postData = new List<KeyValuePair<string, string>>();
                 // AppId is always the first field. If a caller also passes an "AppId" key, both
@@ -136,7 +136,7 @@ namespace ValraTix
 
                 // The HTTP status is not checked. An error reply whose body is not JSON makes
                 // JObject.Parse throw, and a JSON error body is returned like a normal reply.
-                var res = await mClient.SendAsync(request);
+                using var res = await mClient.SendAsync(request);
 
 
                 var _res = await res.Content.ReadAsStringAsync();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -125,6 +126,14 @@ namespace ValraTix.Tests
         {
             var reply = await api.sendPosthttp("GetAppsPost?$format=json", Param());
             Assert.Equal(3, ((JArray)reply["d"]).Count);
+
+            // Later calls reuse the one connection instead of each leaving a new one open.
+            for (int i = 0; i < 4; i++)
+            {
+                await api.sendPosthttp("GetAppsPost?$format=json", Param());
+            }
+            int port = new Uri(CoreApi.API_URL).Port;
+            Assert.Equal(1, IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Count(c => c.RemoteEndPoint.Port == port && c.State == TcpState.Established));
         }
 
         [Fact]
