@@ -96,10 +96,7 @@ namespace ValraTix
                     if (tmpIenum != null)
                     {
 
-                        var tmpJArray = new JArray(tmpIenum);
-
-
-                        tmpParam = tmpJArray.ToString();
+                        tmpParam = new JArray(tmpIenum).ToString();
 
                     }
                     else if (tmpDict != null)
@@ -119,8 +116,7 @@ namespace ValraTix
                 }
 
 
-                var encoded = new FormUrlEncodedContent(postData);
-                request.Content = encoded;
+                request.Content = new FormUrlEncodedContent(postData);
 
                 // The basic-auth header is built from "user:pass" encoded as UTF-8 and then
                 // Base64. For example, user "a" and password "b" give "Basic YTpi".
@@ -139,15 +135,11 @@ namespace ValraTix
                 using var res = await mClient.SendAsync(request);
 
 
-                var _res = await res.Content.ReadAsStringAsync();
-
-                var resStr = _res.ToString();
+                var resStr = await res.Content.ReadAsStringAsync();
 
                 // Throws JsonReaderException if the body is empty or not a JSON object, for
                 // example when the body is a top-level array.
-                JObject jObj = JObject.Parse(resStr);
-
-                return jObj;
+                return JObject.Parse(resStr);
 
         }
         /// <summary>
