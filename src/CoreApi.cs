@@ -66,9 +66,9 @@ namespace ValraTix
 
                 // The method name carries its own "?$format=json" query, which is appended
                 // directly to the base URL.
-                string baseUrl = API_URL + method;
+                string url = API_URL + method;
 
-                using var request = new HttpRequestMessage(HttpMethod.Post, baseUrl);
+                using var request = new HttpRequestMessage(HttpMethod.Post, url);
 
                 var postData = new List<KeyValuePair<string, string>>();
                 // AppId is always the first field. If a caller also passes an "AppId" key, both
@@ -85,32 +85,32 @@ namespace ValraTix
                 {
 
 
-                    string tmpParam = String.Empty;
+                    string value = String.Empty;
 
                     // A string[] or List<string> matches here. A sequence of any other element
                     // type, such as int[], does not match and is sent as its ToString() text.
-                    var tmpIenum = p.Value as IEnumerable<string>;
+                    var strings = p.Value as IEnumerable<string>;
 
-                    var tmpDict = p.Value as Dictionary<string, string>;
+                    var dictionary = p.Value as Dictionary<string, string>;
 
-                    if (tmpIenum != null)
+                    if (strings != null)
                     {
 
-                        tmpParam = new JArray(tmpIenum).ToString();
+                        value = new JArray(strings).ToString();
 
                     }
-                    else if (tmpDict != null)
+                    else if (dictionary != null)
                     {
 
-                        tmpParam = JsonConvert.SerializeObject(tmpDict);
+                        value = JsonConvert.SerializeObject(dictionary);
                     }
                     else
                     {
 
-                        tmpParam = p.Value.ToString();
+                        value = p.Value.ToString();
                     }
 
-                    postData.Add(new KeyValuePair<string, string>(p.Key, tmpParam));
+                    postData.Add(new KeyValuePair<string, string>(p.Key, value));
 
 
                 }
@@ -121,9 +121,9 @@ namespace ValraTix
                 // The basic-auth header is built from "user:pass" encoded as UTF-8 and then
                 // Base64. For example, user "a" and password "b" give "Basic YTpi".
                 String auth_string = this.credentials.Username + ":" + this.credentials.Password;
-                string tmpHeaderValue = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(auth_string));
+                string authHeader = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(auth_string));
 
-                request.Headers.Add("Authorization", tmpHeaderValue);
+                request.Headers.Add("Authorization", authHeader);
 
                 // The User-Agent is added through Headers.Add, which parses the value. A value
                 // with characters that are not valid in a product token would throw
