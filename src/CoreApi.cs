@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using System.Net.Http;
 using System.Collections.Generic;
 using System.Text;
-using System.Net;
-using System.Net.Http.Headers;
 namespace ValraTix
 {
     public class CoreApi
